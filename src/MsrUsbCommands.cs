@@ -12,9 +12,11 @@ namespace IxbeNia
 	/// </summary>
 	internal class MsrUsbCommands
 	{
-		private class NativeMethods
+		internal class NativeMethods
 		{
 			internal const uint FILE_FLAG_OVERLAPPED = 1073741824u;
+
+			internal const uint GENERIC_READ = 2147483648u;
 
 			internal const uint FILE_SHARE_READ = 1u;
 
@@ -23,6 +25,17 @@ namespace IxbeNia
 			internal const uint GENERIC_NOACCESS = 0u;
 
 			internal const int OPEN_EXISTING = 3;
+
+			[DllImport("kernel32.dll", EntryPoint="CreateFile", CharSet=CharSet.Unicode, SetLastError=true)]
+			internal static extern SafeFileHandle CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes, int creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
+
+			[DllImport("kernel32.dll", EntryPoint="ReadFile", SetLastError=true)]
+			[return: MarshalAs(UnmanagedType.Bool)]
+			internal static extern bool ReadFile(SafeFileHandle hFile, byte[] buffer, int numberOfBytesToRead, out int numberOfBytesRead, IntPtr overlapped);
+
+			[DllImport("kernel32.dll", EntryPoint="CancelIoEx", SetLastError=true)]
+			[return: MarshalAs(UnmanagedType.Bool)]
+			internal static extern bool CancelIoEx(SafeFileHandle hFile, IntPtr overlapped);
 
 			[DllImport("hid.dll", EntryPoint="HidD_FreePreparsedData", SetLastError=true)]
 			internal static extern byte HidD_FreePreparsedData(IntPtr pPHIDP_PREPARSED_DATA);
