@@ -42,9 +42,10 @@ namespace IxbeNia
 
 		public void OpenDevice()
 		{
-			SafeFileHandle handle = NativeMethods.CreateFile(devicePath, NativeMethods.GENERIC_READ,
+			// The handle is closed with CloseHandle by CloseDevice, so the wrapper does not own it.
+			SafeFileHandle handle = new SafeFileHandle(NativeMethods.CreateFile(devicePath, NativeMethods.GENERIC_READ,
 				NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE, IntPtr.Zero,
-				NativeMethods.OPEN_EXISTING, 0, IntPtr.Zero);
+				NativeMethods.OPEN_EXISTING, 0, IntPtr.Zero), false);
 			if (handle.IsInvalid)
 			{
 				throw new PosControlException(string.Format(CultureInfo.InvariantCulture, Strings.IDS_ERROR_OPENING_DEVICE,
@@ -70,7 +71,7 @@ namespace IxbeNia
 			}
 			catch
 			{
-				handle.Dispose();
+				NativeMethods.CloseHandle(handle.DangerousGetHandle());
 				throw;
 			}
 			finally
@@ -152,6 +153,7 @@ namespace IxbeNia
 				readThread.Join();
 			}
 			readThread = null;
+			NativeMethods.CloseHandle(handle.DangerousGetHandle());
 			handle.Dispose();
 			FileHandle = null;
 		}

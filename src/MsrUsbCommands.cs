@@ -27,7 +27,11 @@ namespace IxbeNia
 			internal const int OPEN_EXISTING = 3;
 
 			[DllImport("kernel32.dll", EntryPoint="CreateFile", CharSet=CharSet.Unicode, SetLastError=true)]
-			internal static extern SafeFileHandle CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes, int creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
+			internal static extern IntPtr CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes, int creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
+
+			[DllImport("kernel32.dll", EntryPoint="CloseHandle", SetLastError=true)]
+			[return: MarshalAs(UnmanagedType.Bool)]
+			internal static extern bool CloseHandle(IntPtr handle);
 
 			[DllImport("kernel32.dll", EntryPoint="ReadFile", SetLastError=true)]
 			[return: MarshalAs(UnmanagedType.Bool)]

@@ -100,6 +100,11 @@ int CancelIoEx(intptr_t handle, void *overlapped)
     return 1;
 }
 
+int CloseHandle(intptr_t handle)
+{
+    return close((int)handle) == 0;
+}
+
 uint8_t HidD_GetPreparsedData(intptr_t handle, void **data)
 {
     *data = &preparsed;
