@@ -21,6 +21,8 @@ namespace IxbeNia.StandIn
         private readonly bool imageReader;
         private readonly Dictionary<string, string> options;
         private readonly List<KeyValuePair<string, byte[]>> store = new List<KeyValuePair<string, byte[]>>();
+        /// <summary>Every command received, in order.</summary>
+        public readonly List<string> Commands = new List<string>();
         private byte[] currentImage;
         private int imagesTaken;
 
@@ -72,6 +74,8 @@ namespace IxbeNia.StandIn
 
         private void Answer(string command)
         {
+            lock (Commands)
+                Commands.Add(command);
             string name = command.Split(' ')[0];
             string fail;
             if (StartupSettings.Contains(name))
