@@ -30,6 +30,8 @@ namespace IxbeNia.StandIn
                 var reader = new SerialReader(new FileStream(args[1], FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1),
                     new FileStream(args[1], FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1), args[2], options);
                 new Thread(reader.Serve) { IsBackground = true }.Start();
+                // Tells examples/run that the port is served, so the example can start.
+                Console.WriteLine("serving");
                 Console.Error.WriteLine("Reader " + args[2] + " on " + args[1] + ": type 'cheque <MICR line>' or 'card <tracks>'.");
                 string line;
                 while ((line = Console.ReadLine()) != null)
