@@ -41,8 +41,6 @@ namespace Microsoft.PointOfService
 
         public string DeviceInstanceId { get { return deviceInfo.DeviceInstanceId; } }
 
-        public string DeviceDescription { get { return CommonProperties.DeviceDescription; } }
-
         public abstract string CheckHealthText { get; }
 
         public abstract string CheckHealth(HealthCheckLevel level);

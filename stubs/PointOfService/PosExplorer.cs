@@ -13,14 +13,11 @@ namespace Microsoft.PointOfService
         {
             DeviceType = deviceType;
             Name = name;
-            Description = description;
         }
 
         public DeviceType DeviceType { get; private set; }
 
         public string Name { get; private set; }
-
-        public string Description { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

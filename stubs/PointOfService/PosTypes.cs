@@ -5,20 +5,19 @@ namespace Microsoft.PointOfService
 {
     public enum DeviceType { Msr, Micr, CheckScanner }
 
-    public enum ControlState { Closed, Idle, Busy, Error }
+    public enum ControlState { Closed, Idle, Error }
 
-    public enum HealthCheckLevel { Internal, External, Interactive }
+    public enum HealthCheckLevel { Internal }
 
     public enum ErrorCode
     {
-        Success = 0, Closed = 101, Claimed = 102, NotClaimed = 103, NoService = 104, Disabled = 105,
-        Illegal = 106, NoHardware = 107, Offline = 108, NoExist = 109, Exists = 110, Failure = 111,
-        Timeout = 112, Busy = 113, Extended = 114
+        Closed = 101, NotClaimed = 103, NoService = 104, Disabled = 105, Illegal = 106, NoHardware = 107,
+        Failure = 111, Extended = 114
     }
 
-    public enum ErrorLocus { Output, Input, InputData }
+    public enum ErrorLocus { Output, Input }
 
-    public enum ErrorResponse { Retry, Clear, ContinueInput }
+    public enum ErrorResponse { Clear }
 
     public class PosControlException : Exception
     {
@@ -77,7 +76,6 @@ namespace Microsoft.PointOfService
             ErrorCode = errorCode;
             ErrorCodeExtended = errorCodeExtended;
             ErrorLocus = errorLocus;
-            ErrorResponse = errorResponse;
         }
 
         public ErrorCode ErrorCode { get; private set; }
@@ -85,8 +83,6 @@ namespace Microsoft.PointOfService
         public int ErrorCodeExtended { get; private set; }
 
         public ErrorLocus ErrorLocus { get; private set; }
-
-        public ErrorResponse ErrorResponse { get; private set; }
     }
 
     /// <summary>The host's log: each line goes to standard error.</summary>

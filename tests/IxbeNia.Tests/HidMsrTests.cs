@@ -33,7 +33,7 @@ namespace IxbeNia.Tests
             {
                 var events = new Events(msr);
                 device.Swipe(HidReports.Report0002(new[] { Track1, Track2, null }, Good));
-                events.Next<DataEventArgs>();
+                Assert.Equal(Track1.Length + (Track2.Length << 8), events.Next<DataEventArgs>().Status);
 
                 Assert.Equal("BANK", msr.CardType);
                 Assert.Equal("4111111111111111", msr.AccountNumber);
