@@ -210,6 +210,21 @@ namespace IxbeNia.Tests
         }
 
         [Fact]
+        public void EnablingAMissingReaderFailsAsNoHardware()
+        {
+            var msr = Pos.Create<TelsaLioMsr>(DeviceType.Msr, @"HID\Vid_0801&Pid_0002", "/nonexistent/reader");
+            msr.Open();
+            using (msr)
+            {
+                msr.Claim(0);
+                var missing = Pos.Throws(() => msr.DeviceEnabled = true);
+                Assert.Equal(ErrorCode.NoHardware, missing.ErrorCode);
+                Assert.StartsWith("Error opening device TelsaLio Msr", missing.Message);
+                Assert.False(msr.DeviceEnabled);
+            }
+        }
+
+        [Fact]
         public void DisablingClosesTheReaderAndUnpluggingDisablesWithAnError()
         {
             byte[] report = HidReports.Report0002(new[] { Track1, Track2, null }, Good);

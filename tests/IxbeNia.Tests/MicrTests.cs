@@ -34,7 +34,7 @@ namespace IxbeNia.Tests
         }
 
         [Fact]
-        public void RefusedStartUpSettingFailsEnablingWithItsCode()
+        public void EnablingFailsOnARefusedStartUpSettingOrAnUnknownPort()
         {
             using (var device = new SerialDevice("0008", "fail=SWD=123"))
             {
@@ -46,6 +46,14 @@ namespace IxbeNia.Tests
                     Assert.Equal(123, Pos.Throws(() => micr.DeviceEnabled = true).ErrorCodeExtended);
                     Assert.False(micr.DeviceEnabled);
                 }
+            }
+
+            var unknown = Pos.Create<TelsaLioMicr>(DeviceType.Micr, @"USB\Vid_0801&Pid_0008", "", @"USB\VID_0801&PID_0008\NOT_INSTALLED");
+            unknown.Open();
+            using (unknown)
+            {
+                unknown.Claim(0);
+                Assert.Equal(ErrorCode.NoHardware, Pos.Throws(() => unknown.DeviceEnabled = true).ErrorCode);
             }
         }
 
