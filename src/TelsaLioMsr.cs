@@ -133,6 +133,10 @@ namespace IxbeNia
                                     reader.ThreadExceptionEvent += new HidReader.ThreadExceptionEventHandler(reader_ThreadExceptionEvent);
                                 }
                                 reader.OpenDevice();
+                                // A command object made while reading the security level holds
+                                // the handle of an earlier open, so it moves to the new one.
+                                if (usbCommands != null)
+                                    usbCommands = new MsrUsbCommands(reader.FileHandle);
                             }
                             // The device becomes Idle only after the port or reader opened without
                             // throwing.

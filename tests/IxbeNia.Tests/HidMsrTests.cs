@@ -195,6 +195,24 @@ namespace IxbeNia.Tests
         }
 
         [Fact]
+        public void CommandsWorkAfterTheCapabilitiesWereReadBeforeEnabling()
+        {
+            using (var device = new HidDevice(HidReports.Length0011, securityLevel: 4))
+            {
+                var msr = Pos.Create<TelsaLioMsr>(DeviceType.Msr, @"HID\Vid_0801&Pid_0011", device.Path);
+                msr.Open();
+                using (msr)
+                {
+                    msr.Claim(0);
+                    Assert.Equal(DeviceAuthenticationLevel.Required, msr.CapDeviceAuthentication);
+                    msr.DeviceEnabled = true;
+                    msr.AuthenticateDevice(Reply(msr.RetrieveDeviceAuthenticationData()));
+                    Assert.True(msr.DeviceAuthenticated);
+                }
+            }
+        }
+
+        [Fact]
         public void DirectIOReachesTheReaderAndCheckHealthReadsTheSoftwareId()
         {
             using (var device = new HidDevice(HidReports.Length0011))
