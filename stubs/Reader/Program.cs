@@ -12,6 +12,8 @@ namespace IxbeNia.StandIn
     {
         const string Usage = "Reader serial PORT 2250|0008 [version=TEXT] [serial=TEXT] [fail=SETTING=CODE]\n"
                            + "Reader hid FIFO 0002|0011";
+        // How long what the reader sent last, and the unplug, take to reach the example.
+        static readonly TimeSpan Settle = TimeSpan.FromSeconds(1);
 
         static int Main(string[] args)
         {
@@ -36,6 +38,9 @@ namespace IxbeNia.StandIn
                 string line;
                 while ((line = Console.ReadLine()) != null)
                     reader.Feed(line);
+                Thread.Sleep(Settle);
+                // Serve's thread is blocked reading the port, and Mono's shutdown would wait for it.
+                Environment.Exit(0);
             }
             else if (args[0] == "hid")
             {
@@ -52,7 +57,10 @@ namespace IxbeNia.StandIn
                         device.Write(report, 0, report.Length);
                         device.Flush();
                     }
+                    Thread.Sleep(Settle);
                 }
+                // Closing the FIFO unplugs the reader.
+                Thread.Sleep(Settle);
             }
             else
             {
