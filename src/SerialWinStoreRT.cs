@@ -41,48 +41,54 @@ namespace IxbeNia
     {
       // The list is walked backwards so that removing a dead entry does not skip the next one.
       // Error callbacks run synchronously on the serial port's event thread.
-      for (int i = _wderrorcallbacks.Count - 1; i >= 0; i--)
+      lock (syncObject)
       {
-        WeakDelegate wdThread = _wderrorcallbacks[i];
-        SharedSerialErrorReceivedCallback callback = wdThread.Target as SharedSerialErrorReceivedCallback;
-
-        if (null == callback)
+        for (int i = _wderrorcallbacks.Count - 1; i >= 0; i--)
         {
-          _wderrorcallbacks.Remove(wdThread);
-          continue;
-        }
+          WeakDelegate wdThread = _wderrorcallbacks[i];
+          SharedSerialErrorReceivedCallback callback = wdThread.Target as SharedSerialErrorReceivedCallback;
 
-        callback();
+          if (null == callback)
+          {
+            _wderrorcallbacks.Remove(wdThread);
+            continue;
+          }
+
+          callback();
+        }
       }
     }
 
     void _port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
-      // While a command holds the port, incoming bytes stay in the buffer for IssueCommand to
-      // read.
-      if (!Claimed)
+      // The handler waits while a command holds the port, so the command's reply stays in the
+      // buffer for IssueCommand to read.
+      lock (syncObject)
       {
-        var data = _port.ReadExisting();
-
-        for (int i = _wddatacallbacks.Count - 1; i >= 0; i--)
+        if (!Claimed)
         {
-          WeakDelegate wdThread = _wddatacallbacks[i];
-          SharedSerialDataReceivedCallback callback = wdThread.Target as SharedSerialDataReceivedCallback;
+          var data = _port.ReadExisting();
 
-          if (null == callback)
+          for (int i = _wddatacallbacks.Count - 1; i >= 0; i--)
           {
-            _wddatacallbacks.Remove(wdThread);
-            continue;
-          }
-          try
-          {
-            // Each callback runs asynchronously on a pool thread. A callback that cannot be
-            // started is unsubscribed.
-            callback.BeginInvoke(data, new AsyncCallback(MessageCallback), new Object[] { callback, wdThread });
-          }
-          catch (Exception)
-          {
-            _wddatacallbacks.Remove(wdThread);
+            WeakDelegate wdThread = _wddatacallbacks[i];
+            SharedSerialDataReceivedCallback callback = wdThread.Target as SharedSerialDataReceivedCallback;
+
+            if (null == callback)
+            {
+              _wddatacallbacks.Remove(wdThread);
+              continue;
+            }
+            try
+            {
+              // Each callback runs asynchronously on a pool thread. A callback that cannot be
+              // started is unsubscribed.
+              callback.BeginInvoke(data, new AsyncCallback(MessageCallback), new Object[] { callback, wdThread });
+            }
+            catch (Exception)
+            {
+              _wddatacallbacks.Remove(wdThread);
+            }
           }
         }
       }
@@ -101,7 +107,10 @@ namespace IxbeNia
       catch (Exception)
       {
         WeakDelegate wDel = (WeakDelegate)(((Object[])(result.AsyncState))[1]);
-        _wddatacallbacks.Remove(wDel);
+        lock (syncObject)
+        {
+          _wddatacallbacks.Remove(wDel);
+        }
       }
 
     }
@@ -235,7 +244,7 @@ namespace IxbeNia
 
           if (!portClosed.WaitOne(2000, false))
           {
-            lock (s_openPorts)
+            lock (s_syncObject)
             {
               s_openPorts.Remove(_port.PortName);
             }
