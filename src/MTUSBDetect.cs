@@ -134,94 +134,103 @@ namespace IxbeNia
 
         if (serialPort.Open())
         {
-          // SWC - Enter password (11110000)
-          // Bit 31  Lead < Trail Trail < Lead Lead < Trail
-          // Bit 32  US ABA AUS POST Standard US ABA
-          // Bit 33  NO CR Deselect Output CR Deselect Terminal No CR
-          // Bit 34  Two Line Output Single Line Output Single Line Output
-          // Bit 35  Address Delivery Count Delivery Count
-          // Bit 36  Delivery Defaults Set to Default Delivery Defaults
-          // Bit 37  Time Out Select No Time Out Time Out Select
+          try
+          {
+            // SWC - Enter password (11110000)
+            // Bit 31  Lead < Trail Trail < Lead Lead < Trail
+            // Bit 32  US ABA AUS POST Standard US ABA
+            // Bit 33  NO CR Deselect Output CR Deselect Terminal No CR
+            // Bit 34  Two Line Output Single Line Output Single Line Output
+            // Bit 35  Address Delivery Count Delivery Count
+            // Bit 36  Delivery Defaults Set to Default Delivery Defaults
+            // Bit 37  Time Out Select No Time Out Time Out Select
 
-          IssueCommand(serialPort, "SWC 11110000\r", 3);
+            IssueCommand(serialPort, "SWC 11110000\r", 3);
 
-          // SWA   [00000010]
-          // Bits 11  Normal CMC7 Normal
-          // Bit 12   Standard Delivery ASCII Standard Delivery
-          // Bit 13   CR LF CR CR
-          // Bit 14   MFM ‘07E2’ MFM ‘04E1’ MFM ‘07E2’
-          // Bit 15   Password Protected Start/Stop Report Start/Stop Report
-          // Bit 16   No Size Verification Size Verification No Size Verification
-          // Bit 17   No ECS ECS ECS
-          // Bit 18   Use MF12 and MF11 Use SWB and SWC Use MF12 & MF11
+            // SWA   [00000010]
+            // Bits 11  Normal CMC7 Normal
+            // Bit 12   Standard Delivery ASCII Standard Delivery
+            // Bit 13   CR LF CR CR
+            // Bit 14   MFM ‘07E2’ MFM ‘04E1’ MFM ‘07E2’
+            // Bit 15   Password Protected Start/Stop Report Start/Stop Report
+            // Bit 16   No Size Verification Size Verification No Size Verification
+            // Bit 17   No ECS ECS ECS
+            // Bit 18   Use MF12 and MF11 Use SWB and SWC Use MF12 & MF11
 
-          IssueCommand(serialPort, "SWA 00000010\r", 3);
+            IssueCommand(serialPort, "SWA 00000010\r", 3);
 
-          // SWB   [01100000]
-          // Bits 21 & 22  0 ms 100 ms 4 111 Bytes of Buffer 100 ms
-          // Bits 23  No Date In Report No Date In Report No Date In Report
-          // Bit    24  & 25  No Custom Delivery Custom Delivery No Custom Delivery
-          // Bit 26   Stop & Disc Stop & Hold Stop & Hold
-          // Bit 27   Contact Debounce On Contact Debounce Off Contact Debounce On
-          // Bit 28   Output Synchronized Ignore Input Output Synchronized
+            // SWB   [01100000]
+            // Bits 21 & 22  0 ms 100 ms 4 111 Bytes of Buffer 100 ms
+            // Bits 23  No Date In Report No Date In Report No Date In Report
+            // Bit    24  & 25  No Custom Delivery Custom Delivery No Custom Delivery
+            // Bit 26   Stop & Disc Stop & Hold Stop & Hold
+            // Bit 27   Contact Debounce On Contact Debounce Off Contact Debounce On
+            // Bit 28   Output Synchronized Ignore Input Output Synchronized
 
-          IssueCommand(serialPort, "SWB 01100000\r", 3);
+            IssueCommand(serialPort, "SWB 01100000\r", 3);
 
-          // SWD - Communications     (00100010)
-          // Bit 41  Auxiliary Port Enabled Auxiliary Port Disabled Inc. Serial Number/Data
-          // Bit 42  Aux Port Is Selectable, Aux Tx+Rx Assigned To Normal I/O Default To Unit Cmd/Repose Port When Auto Reporting
-          // Bit 43  Enable Power Saving Do Not Enable Power Saving Enable Power Saving
-          // Bit 44  Default Speed of 115200 Default Speed of 019200 Baud Default Speed of 115200
-          // Bit 45  22 ms 39 ms
-          // Bit 46  NO Break Before Report (The Break Time Is Set By SWD45) Break Minimum of 39 ms (With SWD 45) NO Break
+            // SWD - Communications     (00100010)
+            // Bit 41  Auxiliary Port Enabled Auxiliary Port Disabled Inc. Serial Number/Data
+            // Bit 42  Aux Port Is Selectable, Aux Tx+Rx Assigned To Normal I/O Default To Unit Cmd/Repose Port When Auto Reporting
+            // Bit 43  Enable Power Saving Do Not Enable Power Saving Enable Power Saving
+            // Bit 44  Default Speed of 115200 Default Speed of 019200 Baud Default Speed of 115200
+            // Bit 45  22 ms 39 ms
+            // Bit 46  NO Break Before Report (The Break Time Is Set By SWD45) Break Minimum of 39 ms (With SWD 45) NO Break
 
-          IssueCommand(serialPort, "SWD 00100010\r", 3);
+            IssueCommand(serialPort, "SWD 00100010\r", 3);
 
-          // SWE - Communications (00000100)
-          // Bits 51  100 mS Disable SDQ ACK 1
-          // Bit 52   No Incomplete Report Printing On Incomplete Block No
-          // Bit 53   No Red LED Enabled Red LED No
-          // Bit 54   Call Delivery on Switch 1 Ignore Switch 1 Call on Switch 1
+            // SWE - Communications (00000100)
+            // Bits 51  100 mS Disable SDQ ACK 1
+            // Bit 52   No Incomplete Report Printing On Incomplete Block No
+            // Bit 53   No Red LED Enabled Red LED No
+            // Bit 54   Call Delivery on Switch 1 Ignore Switch 1 Call on Switch 1
 
-          IssueCommand(serialPort, "SWE 00000100\r", 3);
+            IssueCommand(serialPort, "SWE 00000100\r", 3);
 
-          // SWF - Communications (00000000)
-          // Bit 61   AA Delay = 0 mS AA Delay = 0 mS
-          // Bit 62   AA Delay = 50 mS AA Delay = 0 mS
-          // Bit 63   AA Delay = 150 mS AA Delay = 0 mS
+            // SWF - Communications (00000000)
+            // Bit 61   AA Delay = 0 mS AA Delay = 0 mS
+            // Bit 62   AA Delay = 50 mS AA Delay = 0 mS
+            // Bit 63   AA Delay = 150 mS AA Delay = 0 mS
 
-          IssueCommand(serialPort, "SWF 00000000\r", 3);
+            IssueCommand(serialPort, "SWF 00000000\r", 3);
 
-          // SWI - Communications    (00000000)
-          // Bit   71  No Document Check For Active MSR Check For Active MSR
-          // Bit   72  No Document Check For Active MPR Check For Active MPR
-          // Bit   73  Light Reduction Full Light Light Reduction
-          // Bit   74  No Document Check For Active MICR Check For Active MICR
-          // Bits 75 & 76   Normal Operation Normal Operation Normal Operation
-          // Bit    78   Send Calls and On Status Changes Send All Data On Request Send Calls and On Status Changes
+            // SWI - Communications    (00000000)
+            // Bit   71  No Document Check For Active MSR Check For Active MSR
+            // Bit   72  No Document Check For Active MPR Check For Active MPR
+            // Bit   73  Light Reduction Full Light Light Reduction
+            // Bit   74  No Document Check For Active MICR Check For Active MICR
+            // Bits 75 & 76   Normal Operation Normal Operation Normal Operation
+            // Bit    78   Send Calls and On Status Changes Send All Data On Request Send Calls and On Status Changes
 
-          IssueCommand(serialPort, "SWI 00000000\r", 3);
+            IssueCommand(serialPort, "SWI 00000000\r", 3);
 
-          // HW:  Hardware (00111100)    
-          // Bit 81   USB0 Main Port USB0 Main Port USB0 Main Port
-          // Bit 82   Disable USB1 By Default USB1 Default USB1 Default
-          // Bit 83   Disable Power Saving Disable Power Saving Disable Power Saving
-          // Bit 84   Bus Powered LED Does Not Go On Until Host Responds Setting “HD” Bit (HD = 0) LED On After Boot Option
-          // Bit 85   Save Current Default Offset To Flash Default Offset Is Not Saved To Flash Default Offset Is Not Saved To Flash
-          // Bit 86   Default To Unit Cmd. Port On Power Up Do Not Wait Before Reading MICR Data Default To Unit Cmd Port On Power Up
-          // Bit 87   Expansion Expansion  Expansion 
-          // Bit 88   No Doc Detection Detect Presence Of Documents Detect Presence Of Documents 
+            // HW:  Hardware (00111100)    
+            // Bit 81   USB0 Main Port USB0 Main Port USB0 Main Port
+            // Bit 82   Disable USB1 By Default USB1 Default USB1 Default
+            // Bit 83   Disable Power Saving Disable Power Saving Disable Power Saving
+            // Bit 84   Bus Powered LED Does Not Go On Until Host Responds Setting “HD” Bit (HD = 0) LED On After Boot Option
+            // Bit 85   Save Current Default Offset To Flash Default Offset Is Not Saved To Flash Default Offset Is Not Saved To Flash
+            // Bit 86   Default To Unit Cmd. Port On Power Up Do Not Wait Before Reading MICR Data Default To Unit Cmd Port On Power Up
+            // Bit 87   Expansion Expansion  Expansion 
+            // Bit 88   No Doc Detection Detect Presence Of Documents Detect Presence Of Documents 
 
-          IssueCommand(serialPort, "HW 00111100\r", 3);
+            IssueCommand(serialPort, "HW 00111100\r", 3);
 
-          // Send FC1 command with bit-mask of 0001
-          // Bit 3 is JSR; this bit selects which serial port the command interface operates on. 
-          // Default value for this bit is 0, which indicates that commands are sent and received on the main serial port (USB1/RX or USB1/TX). 
-          // If the value of this bit is 1, then commands are sent and response received over the secondary serial ports (USB0/RX or USB0/TX)
+            // Send FC1 command with bit-mask of 0001
+            // Bit 3 is JSR; this bit selects which serial port the command interface operates on. 
+            // Default value for this bit is 0, which indicates that commands are sent and received on the main serial port (USB1/RX or USB1/TX). 
+            // If the value of this bit is 1, then commands are sent and response received over the secondary serial ports (USB0/RX or USB0/TX)
 
-          var config = 0x0001;
+            var config = 0x0001;
 
-          IssueCommand(serialPort, "FC " + config.ToString("X4") + "\r", 3);
+            IssueCommand(serialPort, "FC " + config.ToString("X4") + "\r", 3);
+          }
+          catch
+          {
+            // A failed setting undoes this first open, so the next open sends the settings again.
+            serialPort.Close();
+            throw;
+          }
         }
       }
       else

@@ -209,6 +209,7 @@ namespace IxbeNia
                     {
                         // fire an error event for any exception.  
                         base.DeviceEnabled = false;
+                        ClosePort();
                         if (ex is PosControlException)
                             throw;
 

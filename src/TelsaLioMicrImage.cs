@@ -323,7 +323,8 @@ namespace IxbeNia
         }
         /// <summary>
         /// base.DeviceEnabled is set before the port opens. If opening or a query fails, it is set
-        /// back to false, and non-POS exceptions are wrapped in a PosControlException.
+        /// back to false, the port is closed, and non-POS exceptions are wrapped in a
+        /// PosControlException.
         /// </summary>
         public override bool DeviceEnabled
         {
@@ -370,6 +371,7 @@ namespace IxbeNia
                     {
                         // fire an error event for any exception.  
                         base.DeviceEnabled = false;
+                        ClosePort();
                         if (ex is PosControlException)
                             throw;
 

@@ -145,10 +145,11 @@ namespace IxbeNia
                         catch (Exception ex)
                         {
                             // Enabling is rolled back on any failure, so the device never stays
-                            // marked enabled without an open port or reader. Errors that are
-                            // already POS exceptions are rethrown unchanged, and all others are
-                            // wrapped.
+                            // marked enabled without an open port or reader, and an opened serial
+                            // port is closed. Errors that are already POS exceptions are rethrown
+                            // unchanged, and all others are wrapped.
                             base.DeviceEnabled = false;
+                            ClosePort();
 
                             if (ex is PosControlException) throw;
 
@@ -844,7 +845,7 @@ namespace IxbeNia
 
                     try
                     {
-                        // The command object reuses the reader's handle. It is created only here,
+                        // The command object reuses the reader's handle. It is first created here,
                         // so commands that use it need the security level to have been read first.
                         usbCommands = new MsrUsbCommands(reader.FileHandle);
                         byte[] level = usbCommands.IssueCommand(MsrUsbCommands.Command.SetSecurityLevel, null);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using Microsoft.PointOfService;
 using Xunit;
@@ -24,6 +25,20 @@ namespace IxbeNia.Tests
                 Assert.Equal("B0012345", scanner.RetrieveStatistic("SerialNumber"));
                 Assert.Equal(ImageMemoryStatus.Empty, scanner.ImageMemoryStatus);
                 Assert.Equal(1000000 / 10240, scanner.RemainingImagesEstimate);
+            }
+
+            using (var device = new SerialDevice("0008", "version=?123"))
+            {
+                var scanner = Pos.Create<TelsaLioMicrImage>(DeviceType.CheckScanner, @"USB\Vid_0801&Pid_0008", "", device.InstanceId);
+                scanner.Open();
+                using (scanner)
+                {
+                    scanner.Claim(0);
+                    Assert.Equal(123, Pos.Throws(() => scanner.DeviceEnabled = true).ErrorCodeExtended);
+                    Pos.Throws(() => scanner.DeviceEnabled = true);
+                    // The failed enabling closed the port, so the next one sends the settings again.
+                    Assert.Equal(2, device.Reader.Commands.Count(c => c.StartsWith("SWA")));
+                }
             }
         }
 

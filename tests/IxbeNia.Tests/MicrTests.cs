@@ -45,6 +45,22 @@ namespace IxbeNia.Tests
                     micr.Claim(0);
                     Assert.Equal(123, Pos.Throws(() => micr.DeviceEnabled = true).ErrorCodeExtended);
                     Assert.False(micr.DeviceEnabled);
+                    // The refused first open is undone, so enabling again sends the settings again.
+                    Assert.Equal(123, Pos.Throws(() => micr.DeviceEnabled = true).ErrorCodeExtended);
+                }
+            }
+
+            using (var device = new SerialDevice("2250", "version=?123"))
+            {
+                var micr = Pos.Create<TelsaLioMicr>(DeviceType.Micr, @"USB\Vid_0801&Pid_2250", "", device.InstanceId);
+                micr.Open();
+                using (micr)
+                {
+                    micr.Claim(0);
+                    Assert.Equal(123, Pos.Throws(() => micr.DeviceEnabled = true).ErrorCodeExtended);
+                    Pos.Throws(() => micr.DeviceEnabled = true);
+                    // The failed query closed the port, so the next enabling sends the settings again.
+                    Assert.Equal(2, device.Reader.Commands.Count(c => c.StartsWith("SWA")));
                 }
             }
 
