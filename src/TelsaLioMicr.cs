@@ -636,19 +636,24 @@ namespace IxbeNia
 
                 #region amount
 
-                // The amount is the text between the first two 'a' characters, trimmed.
+                // The amount is the text between the first two 'a' characters, trimmed. A single
+                // 'a' leaves it empty and Parsed false.
                 int a1 = data.IndexOf('a');
                 if (a1 > 0)
                 {
                     int a2 = data.IndexOf('a', a1 + 1);
-                    _amount = data.Substring(a1 + 1, a2 - a1 - 1).Trim();
+                    if (a2 > a1)
+                        _amount = data.Substring(a1 + 1, a2 - a1 - 1).Trim();
+                    else
+                        _parsed = false;
                 }
                 #endregion
 
                 #region account and serial
 
-                // The account runs from after the second 't' to the next 'o'. A personal serial
-                // number ends at the amount, or at the end of the line when there is none.
+                // The account runs from after the second 't' to the next 'o'; with no such 'o',
+                // account and personal serial number stay empty and Parsed is false. A personal
+                // serial number ends at the amount, or at the end of the line when there is none.
                 int first = t2 + 1;             //check account number 
                 int last;
 
@@ -658,10 +663,13 @@ namespace IxbeNia
                     last = data.Length;
 
                 int t3 = data.IndexOf('o', first);
-                _accountnumber = data.Substring(first, t3 - first).Trim();
+                if (t3 >= 0)
+                    _accountnumber = data.Substring(first, t3 - first).Trim();
+                else
+                    _parsed = false;
                 if (_checktype == CheckType.Personal)       // serial number must be filled out
                 {
-                    if (t3 + 1 < last)
+                    if (t3 >= 0 && t3 + 1 < last)
                     {
                         _serialnumber = data.Substring(t3 + 1, last - t3 - 1).Trim();
                     }

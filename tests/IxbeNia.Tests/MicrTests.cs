@@ -133,6 +133,14 @@ namespace IxbeNia.Tests
                 Assert.Equal("1", micr.RetrieveStatistic("FailedDataParseCount"));
                 Assert.Equal("2", micr.RetrieveStatistic("FailedReadCount"));
 
+                device.Feed("cheque t123456789t 98765/04");
+                Assert.Equal(203, events.Next<DeviceErrorEventArgs>().ErrorCodeExtended);
+                Assert.Equal("123456789", micr.TransitNumber);
+
+                device.Feed("cheque t123456789t 9876543o 1001 a00012/00");
+                Assert.Equal(203, events.Next<DeviceErrorEventArgs>().ErrorCodeExtended);
+                Assert.Equal("9876543", micr.AccountNumber);
+
                 device.Feed("cheque NO MICR");
                 device.Feed("cheque t123456789t 9876543o 1001/00");
                 events.Next<DataEventArgs>();
