@@ -14,9 +14,9 @@ namespace IxbeNia
 	{
 		internal class NativeMethods
 		{
-			internal const uint FILE_FLAG_OVERLAPPED = 1073741824u;
+			internal const uint FILE_FLAG_OVERLAPPED = 0x40000000u;
 
-			internal const uint GENERIC_READ = 2147483648u;
+			internal const uint GENERIC_READ = 0x80000000u;
 
 			internal const uint FILE_SHARE_READ = 1u;
 
@@ -163,40 +163,40 @@ namespace IxbeNia
 		public MsrUsbCommands(SafeFileHandle hidHandle)
 		{
 			HidHandle = hidHandle;
-			IntPtr num = IntPtr.Zero;
+			IntPtr preparsedData = IntPtr.Zero;
 			try
 			{
-				NativeMethods.HidD_GetPreparsedData(HidHandle, ref num);
-				NativeMethods.HIDP_CAPS hIDP_CAP = default(NativeMethods.HIDP_CAPS);
-				int num1 = NativeMethods.HidP_GetCaps(num, ref hIDP_CAP);
-				if (num1 < 0)
+				NativeMethods.HidD_GetPreparsedData(HidHandle, ref preparsedData);
+				NativeMethods.HIDP_CAPS caps = default(NativeMethods.HIDP_CAPS);
+				int status = NativeMethods.HidP_GetCaps(preparsedData, ref caps);
+				if (status < 0)
 				{
 					// A negative status from HidP_GetCaps is an error code, and it is reported as
 					// the extended error.
-					throw new PosControlException(Strings.IDS_ERROR_READING_DEVICE_CAPS, ErrorCode.Extended, num1);
+					throw new PosControlException(Strings.IDS_ERROR_READING_DEVICE_CAPS, ErrorCode.Extended, status);
 				}
-				FeatureReportByteLength = hIDP_CAP.FeatureReportByteLength;
+				FeatureReportByteLength = caps.FeatureReportByteLength;
 			}
 			finally
 			{
 				// This runs even when reading the caps throws, so the preparsed data is always
 				// released.
-				if (num != IntPtr.Zero)
+				if (preparsedData != IntPtr.Zero)
 				{
-					NativeMethods.HidD_FreePreparsedData(num);
+					NativeMethods.HidD_FreePreparsedData(preparsedData);
 				}
 			}
 		}
 
 		public int GetProductId()
 		{
-			NativeMethods._HIDD_ATTRIBUTES hIDDATTRIBUTE = new NativeMethods._HIDD_ATTRIBUTES();
-			if (!NativeMethods.HidD_GetAttributes(HidHandle, ref hIDDATTRIBUTE))
+			NativeMethods._HIDD_ATTRIBUTES attributes = new NativeMethods._HIDD_ATTRIBUTES();
+			if (!NativeMethods.HidD_GetAttributes(HidHandle, ref attributes))
 			{
 				// -1 cannot be a real product id, because ids are unsigned 16-bit values.
 				return -1;
 			}
-			return hIDDATTRIBUTE.ProductID;
+			return attributes.ProductID;
 		}
 
 		/// <summary>
@@ -217,34 +217,34 @@ namespace IxbeNia
 			// Both buffers use the same layout. Byte 0 stays zero as the report id, byte 1 holds
 			// the command (the status in the reply), byte 2 the data length, and data starts at
 			// byte 3.
-			byte[] featureReportByteLength = new byte[FeatureReportByteLength];
-			featureReportByteLength[1] = (byte)command;
+			byte[] request = new byte[FeatureReportByteLength];
+			request[1] = (byte)command;
 			if (data != null)
 			{
 				// Data must fit in FeatureReportByteLength - 3 bytes, or Array.Copy throws. A
 				// 24-byte report allows at most 21 data bytes.
-				featureReportByteLength[2] = (byte)data.Length;
-				Array.Copy(data, 0, featureReportByteLength, 3, data.Length);
+				request[2] = (byte)data.Length;
+				Array.Copy(data, 0, request, 3, data.Length);
 			}
-			if (NativeMethods.HidD_SetFeature(HidHandle, featureReportByteLength, (int)featureReportByteLength.Length) == 0)
+			if (NativeMethods.HidD_SetFeature(HidHandle, request, request.Length) == 0)
 			{
 				throw new PosControlException(Strings.IDS_FAILED_TO_SEND_COMMAND_TO_DEVICE, ErrorCode.Failure);
 			}
-			byte[] featureReportByteLength1 = new byte[FeatureReportByteLength];
-			if (NativeMethods.HidD_GetFeature(HidHandle, featureReportByteLength1, (int)featureReportByteLength1.Length) <= 0)
+			byte[] reply = new byte[FeatureReportByteLength];
+			if (NativeMethods.HidD_GetFeature(HidHandle, reply, reply.Length) <= 0)
 			{
 				throw new PosControlException(Strings.IDS_FAILED_TO_READ_COMMAND_RESULT, ErrorCode.Failure);
 			}
 			// Any nonzero status becomes an extended error that carries the status byte.
-			if (featureReportByteLength1[1] != 0)
+			if (reply[1] != 0)
 			{
-				throw new PosControlException(Strings.IDS_COMMAND_FAILED_SEE_EXTENDED, ErrorCode.Extended, featureReportByteLength1[1]);
+				throw new PosControlException(Strings.IDS_COMMAND_FAILED_SEE_EXTENDED, ErrorCode.Extended, reply[1]);
 			}
 			// The reply's length byte must not exceed FeatureReportByteLength - 3, or the copy
 			// throws.
-			byte[] numArray = new byte[featureReportByteLength1[2]];
-			Array.Copy(featureReportByteLength1, 3, numArray, 0, (int)numArray.Length);
-			return numArray;
+			byte[] result = new byte[reply[2]];
+			Array.Copy(reply, 3, result, 0, result.Length);
+			return result;
 		}
 	}
 }
