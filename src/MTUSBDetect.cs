@@ -245,12 +245,12 @@ namespace IxbeNia
     /// Returns a command reply as text. With no size given, reading ends only after a 100 ms gap
     /// with no new bytes.
     /// </summary>
-    public static string IssueCommand2(SharedSerialPort port, string command)
+    public static string IssueCommandForText(SharedSerialPort port, string command)
     {
-      return IssueCommand2(port, command, -1);
+      return IssueCommandForText(port, command, -1);
     }
 
-    public static string IssueCommand2(SharedSerialPort port, string command, int expectedResultSize)
+    public static string IssueCommandForText(SharedSerialPort port, string command, int expectedResultSize)
     {
       var response = IssueCommand(port, command, expectedResultSize);
 

@@ -74,7 +74,7 @@ namespace IxbeNia
             VerifyState(true, true);
             try
             {
-                MTUSBDetect.IssueCommand2(_port, "VR");
+                MTUSBDetect.IssueCommandForText(_port, "VR");
                 _checkhealthtext = Strings.IDS_HCHECK_SUCCESS;
             }
 
@@ -185,7 +185,7 @@ namespace IxbeNia
                         _port = MTUSBDetect.OpenSerialPort(_ProductId, DeviceInstanceId);
 
                         //Get the firmware version
-                        _FirmwareRevision = MTUSBDetect.IssueCommand2(_port, "VR");
+                        _FirmwareRevision = MTUSBDetect.IssueCommandForText(_port, "VR");
                         if (_FirmwareRevision != null)
                         {
                             _FirmwareRevision = _FirmwareRevision.Replace( "Version","" ).Trim();
@@ -195,7 +195,7 @@ namespace IxbeNia
                         //Only product id 8 supports device serial number
                         if ( _ProductId == 8)
                         {
-                            _DeviceSerialNumber = MTUSBDetect.IssueCommand2(_port, "SE");
+                            _DeviceSerialNumber = MTUSBDetect.IssueCommandForText(_port, "SE");
                             if (_DeviceSerialNumber != null)
                             {
                                 _DeviceSerialNumber = _DeviceSerialNumber.Replace("SE=","").Trim();

@@ -96,7 +96,7 @@ namespace IxbeNia
             base.VerifyState(true, true);
             try
             {
-                string[] strArry = MTUSBDetect.IssueCommand2(_port, "SI").Split(new char[] { ',' });
+                string[] strArry = MTUSBDetect.IssueCommandForText(_port, "SI").Split(new char[] { ',' });
                 int fileNumber = int.Parse(strArry[1],CultureInfo.InvariantCulture);
                 Properties.FileIndex = fileNumber - 1;
                 Properties.FileId = "";
@@ -120,7 +120,7 @@ namespace IxbeNia
             if (by != CheckImageLocate.FileIndex)
                 throw new PosControlException(Strings.IDS_INVALID_VALUE, ErrorCode.Illegal);
 
-            string[] fileList = MTUSBDetect.IssueCommand2(_port, "FM LIST").Split(new char[] { '\r' });
+            string[] fileList = MTUSBDetect.IssueCommandForText(_port, "FM LIST").Split(new char[] { '\r' });
             // An index past the last listed line reports that no image is stored.
             if (fileList.Length <= FileIndex)
                 throw new PosControlException(Strings.IDS_RETRIEVE_STORE_IMAGE_NOIMAGE, ErrorCode.Illegal);
@@ -137,7 +137,7 @@ namespace IxbeNia
         {
             if (by == CheckImageClear.FileIndex)
             {
-                string[] fileList = MTUSBDetect.IssueCommand2(_port, "FM LIST").Split(new char[] { '\r' });
+                string[] fileList = MTUSBDetect.IssueCommandForText(_port, "FM LIST").Split(new char[] { '\r' });
                 if (fileList.Length <= FileIndex)
                     return false;
 
@@ -169,7 +169,7 @@ namespace IxbeNia
             VerifyState(true, true);
             try
             {
-                MTUSBDetect.IssueCommand2(_port, "VR");
+                MTUSBDetect.IssueCommandForText(_port, "VR");
                 _CheckHealthText = Strings.IDS_HCHECK_SUCCESS;
             }
 
@@ -350,14 +350,14 @@ namespace IxbeNia
                         _port.SetDataCallback(true, new SharedSerialDataReceivedCallback(port_DataReceived));
                         _port.SetErrorCallback(true, new SharedSerialErrorReceivedCallback(port_ErrorReceived));
 
-                        _FirmwareRevision = MTUSBDetect.IssueCommand2(_port, "VR");
+                        _FirmwareRevision = MTUSBDetect.IssueCommandForText(_port, "VR");
                         if (_FirmwareRevision != null)
                         {
                             // Strips the label, so a reply of "Version 1.2" becomes "1.2".
                             _FirmwareRevision = _FirmwareRevision.Replace("Version", "").Trim();
                         }
 
-                        _DeviceSerialNumber = MTUSBDetect.IssueCommand2(_port, "SE");
+                        _DeviceSerialNumber = MTUSBDetect.IssueCommandForText(_port, "SE");
                         if (_DeviceSerialNumber != null)
                         {
                             _DeviceSerialNumber = _DeviceSerialNumber.Replace("SE=", "").Trim();
@@ -395,7 +395,7 @@ namespace IxbeNia
             //Format is comma delimited file, followed by carriage return.  Header format is:
             // FileName, FileSize, Status
 
-            string response = MTUSBDetect.IssueCommand2(_port, "FM LIST");
+            string response = MTUSBDetect.IssueCommandForText(_port, "FM LIST");
             if (!response.StartsWith("NO FILES", StringComparison.OrdinalIgnoreCase))
             {
                 string[] fileList = response.Split(new char[] { '\r' });
@@ -412,7 +412,7 @@ namespace IxbeNia
             }
 
             // In the "FM" reply, the second field is the image count and the third the free bytes.
-            string[] strArry = MTUSBDetect.IssueCommand2(_port, "FM").Split(new char[] { ',' }); 
+            string[] strArry = MTUSBDetect.IssueCommandForText(_port, "FM").Split(new char[] { ',' }); 
             imageCount = int.Parse(strArry[1], CultureInfo.InvariantCulture);
             remainingBytes = int.Parse(strArry[2], CultureInfo.InvariantCulture);
 

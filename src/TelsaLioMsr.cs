@@ -113,12 +113,12 @@ namespace IxbeNia
                             if (_ProductId == 0x2250 || _ProductId == 0x0008)
                             {
                                 _port = MTUSBDetect.OpenSerialPort(_ProductId, DeviceInstanceId);
-                                _FirmwareRevision = MTUSBDetect.IssueCommand2(_port, "VR");
+                                _FirmwareRevision = MTUSBDetect.IssueCommandForText(_port, "VR");
                                 if (_FirmwareRevision != null)
                                     _FirmwareRevision = _FirmwareRevision.Replace("Version", "").Trim();
                                 if (_ProductId == 0x0008)
                                 {
-                                    _DeviceSerialNumber = MTUSBDetect.IssueCommand2(_port, "SE");
+                                    _DeviceSerialNumber = MTUSBDetect.IssueCommandForText(_port, "SE");
                                     if (_DeviceSerialNumber != null)
                                         _DeviceSerialNumber = _DeviceSerialNumber.Replace("SE=", "").Trim();
                                 }
@@ -1151,7 +1151,7 @@ namespace IxbeNia
                 }
                 else if (_port != null)
                 {
-                    MTUSBDetect.IssueCommand2(_port, "VR");
+                    MTUSBDetect.IssueCommandForText(_port, "VR");
                     _CheckHealthText = Strings.IDS_HCHECK_SUCCESS;
                 }
                 else
