@@ -45,12 +45,12 @@ namespace IxbeNia
       {
         for (int i = _wderrorcallbacks.Count - 1; i >= 0; i--)
         {
-          WeakDelegate wdThread = _wderrorcallbacks[i];
-          SharedSerialErrorReceivedCallback callback = wdThread.Target as SharedSerialErrorReceivedCallback;
+          WeakDelegate weakCallback = _wderrorcallbacks[i];
+          SharedSerialErrorReceivedCallback callback = weakCallback.Target as SharedSerialErrorReceivedCallback;
 
           if (null == callback)
           {
-            _wderrorcallbacks.Remove(wdThread);
+            _wderrorcallbacks.Remove(weakCallback);
             continue;
           }
 
@@ -71,23 +71,23 @@ namespace IxbeNia
 
           for (int i = _wddatacallbacks.Count - 1; i >= 0; i--)
           {
-            WeakDelegate wdThread = _wddatacallbacks[i];
-            SharedSerialDataReceivedCallback callback = wdThread.Target as SharedSerialDataReceivedCallback;
+            WeakDelegate weakCallback = _wddatacallbacks[i];
+            SharedSerialDataReceivedCallback callback = weakCallback.Target as SharedSerialDataReceivedCallback;
 
             if (null == callback)
             {
-              _wddatacallbacks.Remove(wdThread);
+              _wddatacallbacks.Remove(weakCallback);
               continue;
             }
             try
             {
               // Each callback runs asynchronously on a pool thread. A callback that cannot be
               // started is unsubscribed.
-              callback.BeginInvoke(data, new AsyncCallback(MessageCallback), new Object[] { callback, wdThread });
+              callback.BeginInvoke(data, new AsyncCallback(MessageCallback), new Object[] { callback, weakCallback });
             }
             catch (Exception)
             {
-              _wddatacallbacks.Remove(wdThread);
+              _wddatacallbacks.Remove(weakCallback);
             }
           }
         }
@@ -106,10 +106,10 @@ namespace IxbeNia
       }
       catch (Exception)
       {
-        WeakDelegate wDel = (WeakDelegate)(((Object[])(result.AsyncState))[1]);
+        WeakDelegate weakCallback = (WeakDelegate)(((Object[])(result.AsyncState))[1]);
         lock (syncObject)
         {
-          _wddatacallbacks.Remove(wDel);
+          _wddatacallbacks.Remove(weakCallback);
         }
       }
 
@@ -143,11 +143,11 @@ namespace IxbeNia
         // same pass.
         for (int i = _wddatacallbacks.Count - 1; i >= 0; i--)
         {
-          WeakDelegate wValueFunc = _wddatacallbacks[i];
-          SharedSerialDataReceivedCallback dValueFunc = wValueFunc.Target as SharedSerialDataReceivedCallback;
-          if (null == dValueFunc || dValueFunc == dataCallback)
+          WeakDelegate weakCallback = _wddatacallbacks[i];
+          SharedSerialDataReceivedCallback callback = weakCallback.Target as SharedSerialDataReceivedCallback;
+          if (null == callback || callback == dataCallback)
           {
-            _wddatacallbacks.Remove(wValueFunc);
+            _wddatacallbacks.Remove(weakCallback);
             continue;
           }
         }
@@ -165,11 +165,11 @@ namespace IxbeNia
       {
         for (int i = _wderrorcallbacks.Count - 1; i >= 0; i--)
         {
-          WeakDelegate wValueFunc = _wderrorcallbacks[i];
-          SharedSerialErrorReceivedCallback dValueFunc = wValueFunc.Target as SharedSerialErrorReceivedCallback;
-          if (null == dValueFunc || dValueFunc == errorCallback)
+          WeakDelegate weakCallback = _wderrorcallbacks[i];
+          SharedSerialErrorReceivedCallback callback = weakCallback.Target as SharedSerialErrorReceivedCallback;
+          if (null == callback || callback == errorCallback)
           {
-            _wderrorcallbacks.Remove(wValueFunc);
+            _wderrorcallbacks.Remove(weakCallback);
             continue;
           }
         }
