@@ -246,7 +246,7 @@ namespace IxbeNia
                         {
                             // Drops the leading "C" before parsing.
                             data = data.Substring(1);
-                        };
+                        }
 
                         PreDataParse(data);
                     }
@@ -347,7 +347,7 @@ namespace IxbeNia
         private void PreDataParse(string data)
         {
             string quality = data.Substring(data.IndexOf('/') + 1);
-            int iquality = int.Parse(quality, CultureInfo.InvariantCulture);
+            int.Parse(quality, CultureInfo.InvariantCulture);
 
             #region Set Errors
             switch (quality)
@@ -544,11 +544,11 @@ namespace IxbeNia
                 _transitnumber = "";
 
                 //country code
-                int quality = data.IndexOf('/');
+                int slash = data.IndexOf('/');
                 // "09" gives Mexico, "08" Canada, and every other status, failure statuses
                 // included, gives Usa.
-                string sfinalcc = data.Substring(quality+1);
-                switch(sfinalcc)
+                string status = data.Substring(slash+1);
+                switch(status)
                 {
 	                case "09":
                         _countrycode = CheckCountryCode.Mexico;
@@ -562,7 +562,7 @@ namespace IxbeNia
                 }
 
                 // 'd' becomes '-', and RawData keeps the line without its status.
-                data = data.Substring(0, quality).Replace('d', '-').Trim();
+                data = data.Substring(0, slash).Replace('d', '-').Trim();
                 _rawdata = data;
                 #region Checktype
                 // The first character sets the check type. Anything else leaves Parsed false, with
@@ -662,16 +662,16 @@ namespace IxbeNia
                 else
                     last = data.Length;
 
-                int t3 = data.IndexOf('o', first);
-                if (t3 >= 0)
-                    _accountnumber = data.Substring(first, t3 - first).Trim();
+                int o1 = data.IndexOf('o', first);
+                if (o1 >= 0)
+                    _accountnumber = data.Substring(first, o1 - first).Trim();
                 else
                     _parsed = false;
                 if (_checktype == CheckType.Personal)       // serial number must be filled out
                 {
-                    if (t3 >= 0 && t3 + 1 < last)
+                    if (o1 >= 0 && o1 + 1 < last)
                     {
-                        _serialnumber = data.Substring(t3 + 1, last - t3 - 1).Trim();
+                        _serialnumber = data.Substring(o1 + 1, last - o1 - 1).Trim();
                     }
                 }
                 else       // and must not be filled out on type 2 check.
