@@ -96,8 +96,8 @@ namespace IxbeNia
             base.VerifyState(true, true);
             try
             {
-                string[] strArry = MTUSBDetect.IssueCommandForText(_port, "SI").Split(new char[] { ',' });
-                int fileNumber = int.Parse(strArry[1],CultureInfo.InvariantCulture);
+                string[] fields = MTUSBDetect.IssueCommandForText(_port, "SI").Split(new char[] { ',' });
+                int fileNumber = int.Parse(fields[1],CultureInfo.InvariantCulture);
                 Properties.FileIndex = fileNumber - 1;
                 Properties.FileId = "";
                 Properties.ImageTagData = "";
@@ -245,8 +245,7 @@ namespace IxbeNia
             Properties.ImageMemoryStatus = ImageMemoryStatus.Ok;
 
             // Quality must be a value in QualityList, which holds only 200.
-            int[] values = { 200 };
-            Properties.QualityList = values;
+            Properties.QualityList = new int[] { 200 };
             Properties.Quality = 200;
             // With MapMode set to Dots, DocumentWidth and DocumentHeight are in dots.
             Properties.MapMode = MapMode.Dots;
@@ -412,9 +411,9 @@ namespace IxbeNia
             }
 
             // In the "FM" reply, the second field is the image count and the third the free bytes.
-            string[] strArry = MTUSBDetect.IssueCommandForText(_port, "FM").Split(new char[] { ',' }); 
-            imageCount = int.Parse(strArry[1], CultureInfo.InvariantCulture);
-            remainingBytes = int.Parse(strArry[2], CultureInfo.InvariantCulture);
+            string[] fields = MTUSBDetect.IssueCommandForText(_port, "FM").Split(new char[] { ',' }); 
+            imageCount = int.Parse(fields[1], CultureInfo.InvariantCulture);
+            remainingBytes = int.Parse(fields[2], CultureInfo.InvariantCulture);
 
             Properties.RemainingImagesEstimate = remainingBytes / typicalFileSize;
 
