@@ -21,10 +21,6 @@ namespace IxbeNia
     [HardwareId(@"USB\Vid_0801&Pid_0008")]
     public class TelsaLioMsr : MsrBasic
     {
-        #region Tracks
-
-        #region Track0x3
-
         protected override void Dispose(bool disposing)
         {
             try
@@ -577,8 +573,6 @@ namespace IxbeNia
             }
         }
         private bool _TransmitSentinels = false;
-
-        #endregion
 
         #region Magneprint Protocol
 
@@ -1319,13 +1313,13 @@ namespace IxbeNia
                 }
                 else
                 {
-                    TelsaLioCardData device = new TelsaLioCardData(_ProductId, data);
+                    TelsaLioCardData card = new TelsaLioCardData(_ProductId, data);
                     // Card authentication results are counted only on readers that take part in
                     // that feature: the 0011 above level 2, and 000E.
                     if ((_ProductId == 0x0011 && _SecurityLevel > 2) ||
                         _ProductId == 0x000E)
                     {
-                        if (device.MagnePrintSucceeded)
+                        if (card.MagnePrintSucceeded)
                             IncrementStatistic("GoodCardAuthenticationDataCount");
                         else
                             IncrementStatistic("FailedCardAuthenticationDataCount");
@@ -1333,12 +1327,12 @@ namespace IxbeNia
 
                     // Only bit 0 of each decode status marks a failed track. A read is good only
                     // when that bit is clear for tracks 1, 2 and 3. Track 4 is not checked.
-                    if ((device.Track1DecodeStatus & 1) == 0 &&
-                        (device.Track2DecodeStatus & 1) == 0 &&
-                        (device.Track3DecodeStatus & 1) == 0)
+                    if ((card.Track1DecodeStatus & 1) == 0 &&
+                        (card.Track2DecodeStatus & 1) == 0 &&
+                        (card.Track3DecodeStatus & 1) == 0)
                     {
                         IncrementStatistic("GoodReadCount");
-                        QueueEvent(new TelsaLioDataEventArgs(device));
+                        QueueEvent(new TelsaLioDataEventArgs(card));
                     }
                     else
                     {
@@ -1347,20 +1341,20 @@ namespace IxbeNia
                         if (ErrorReportingType == MsrErrorReporting.TrackLevel)
                         {
                             int t1Status = 0;
-                            int t2Status = 0; ;
+                            int t2Status = 0;
                             int t3Status = 0;
 
-                            if ((device.Track1DecodeStatus & 1) != 0)
+                            if ((card.Track1DecodeStatus & 1) != 0)
                             {
                                 t1Status = (int)ErrorCode.Failure;
                             }
 
-                            if ((device.Track2DecodeStatus & 1) != 0)
+                            if ((card.Track2DecodeStatus & 1) != 0)
                             {
                                 t2Status = (int)ErrorCode.Failure;
                             }
 
-                            if ((device.Track3DecodeStatus & 1) != 0)
+                            if ((card.Track3DecodeStatus & 1) != 0)
                             {
                                 t3Status = (int)ErrorCode.Failure;
                             }
@@ -1370,7 +1364,7 @@ namespace IxbeNia
                             // into the next track's byte.
                             extendedErrorCode = t1Status + (t2Status << 8) + (t3Status << 16);
 
-                            QueueEvent(new TelsaLioDeviceErrorEventArgs(extendedErrorCode, device));
+                            QueueEvent(new TelsaLioDeviceErrorEventArgs(extendedErrorCode, card));
                         }
                     else
                     {
@@ -1890,13 +1884,13 @@ namespace IxbeNia
                                 _FirstName = misc[0].Trim();
                             if (misc != null && misc.Length > 1)
                             {
-                                string[] mitMem = misc[1].Trim().Split(".".ToCharArray());
-                                if (mitMem.Length < 2)
+                                string[] initialAndTitle = misc[1].Trim().Split(".".ToCharArray());
+                                if (initialAndTitle.Length < 2)
                                     _MiddleInitial = misc[1].Trim();
                                 else
                                 {
-                                    _MiddleInitial = mitMem[0].Trim();
-                                    _Title = mitMem[1].Trim();
+                                    _MiddleInitial = initialAndTitle[0].Trim();
+                                    _Title = initialAndTitle[1].Trim();
                                 }
                             }
                         }
@@ -2229,8 +2223,6 @@ namespace IxbeNia
 
             TelsaLioCardData _cardData;
         }
-
-        #endregion
 
         static byte[] _EmptyArray = new byte[0];
 
